@@ -10,5 +10,7 @@ namespace QuasaRo.Export.Core.Presets
     {
         Standard,
         MediaFlow,
+        File,
+        ExcelOnly,
     }
 }
