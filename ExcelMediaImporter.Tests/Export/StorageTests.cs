@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using QuasaRo.Export.Core.Presets;
+using QuasaRo.Export.Core.Storage;
+using QuasaRo.Export.Core.v3_4;
+using Xunit;
+
+namespace ExcelMediaImporter.Tests.Export
+{
+    public class StorageTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private static DataObject Item(int id, params string[] metadata)
+        {
+            return new DataObject { DataObjectId = id, Name = "n" + id, AlbumId = 1, AlbumPath = "/A", MetaDatas = metadata.Select(m => new MetaData { Name = m, Value = m + id }).ToList() };
+        }
+
+        private class Recorder : IMetadataFileStorage
+        {
+            public readonly List<List<string>> Rows = new List<List<string>>();
+            public readonly List<string> Calls = new List<string>();
+            public void SaveMetadataRow(List<string> row) => Rows.Add(row);
+            public void SetHeaderRow(List<string> headings) => Rows.Insert(0, headings);
+            public void SetColumnInfo(int startCol, int stopCol, int width, ColumnType type) => Calls.Add(startCol + "-" + stopCol + " " + type);
+            public void SaveToFolder(string path) => Calls.Add(path);
+        }
+
+        [Fact]
+        public void FileSystemMediaStorage_PlacesMetadataInFirstSeenColumns_AndGetMediaKeepsMediaExtensions()
+        {
+            var recorder = new Recorder();
+            var storage = new FileSystemMediaStorage(_dir) { MetadataFileStorage = recorder };
+            storage.Store(Item(1, "B"), "A\\n1");
+            storage.Store(Item(2, "A", "B"), "A\\n2");
+            storage.SaveToFolder(_dir);
+
+            Assert.Equal(new[] { "DataObjectId", "Name", "AlbumId", "AlbumPath", "DateAdded", "ExportedPath", "B", "A" }, recorder.Rows[0]);
+            Assert.Equal(new[] { "1", "n1", "1", "/A", null, "A\\n1", "B1" }, recorder.Rows[1]);
+            Assert.Equal(new[] { "2", "n2", "1", "/A", null, "A\\n2", "B2", "A2" }, recorder.Rows[2]);
+            Assert.Equal(new[] { "7-8 Metadata", _dir }, recorder.Calls.Skip(6));
+
+            Directory.CreateDirectory(Path.Combine(_dir, "x", "y"));
+            foreach (var name in new[] { "a.JPG", "b.txt", "x/y/c.pdf", "x/d" })
+            {
+                File.WriteAllText(Path.Combine(_dir, name), "");
+            }
+            Exception error = null;
+            var found = storage.GetMedia("", ref error).Select(m => m.PhysicalPath.Substring(_dir.Length + 1));
+            Assert.Equal(new[] { "a.JPG", "x/y/c.pdf" }, found);
+        }
+
+        [Fact]
+        public void CsvMetadataStorage_QuotesOnlyFieldsThatNeedIt()
+        {
+            var csv = new CsvMetadataStorage();
+            csv.SetHeaderRow(new List<string> { "h" });
+            csv.SaveMetadataRow(new List<string> { "plain", "a,b", "say \"hi\"", "two\nlines", null });
+            csv.SaveToFolder(_dir);
+            Assert.Equal("h\nplain,\"a,b\",\"say \"\"hi\"\"\",\"two\nlines\",\n", File.ReadAllText(Path.Combine(_dir, "metadata.csv")).Replace("\r", ""));
+        }
+
+        [Fact]
+        public void Presets_Version0IsUpgradedAndWrittenBack_Version1LoadsUnchanged()
+        {
+            var old = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(_dir, "Presets")).Parent.FullName;
+            try
+            {
+                var file = Path.Combine(_dir, "Presets", "p.json");
+                File.WriteAllText(file, "{\"metadataSettings\":{\"headerColor\":\"Red\",\"cellColor\":\"Blue\",\"columns\":[{\"name\":\"Title\",\"metadataType\":\"Text\"}]}}");
+
+                var upgraded = PresetDocumentFactory.LoadPreset<PresetDocumentV1>("p");
+                Assert.Equal(Color.Red.ToArgb(), upgraded.ColorSettings.MetadataHeaderColor.ToArgb());
+                Assert.Equal(Color.Blue.ToArgb(), upgraded.ColorSettings.MetadataCellColor.ToArgb());
+                Assert.Equal("Title", upgraded.MetadataSettings.Columns.Single().Name);
+                var written = File.ReadAllText(file);
+                Assert.Contains("\"version\": 1", written);
+
+                File.SetLastWriteTimeUtc(file, new DateTime(2001, 1, 1));
+                var loaded = PresetDocumentFactory.LoadPreset<PresetDocumentV1>("p");
+                Assert.Equal(new DateTime(2001, 1, 1), File.GetLastWriteTimeUtc(file));
+                Assert.Equal(written, Newtonsoft.Json.JsonConvert.SerializeObject(loaded, Newtonsoft.Json.Formatting.Indented));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = old;
+            }
+        }
+
+        [Fact]
+        public void ProgressReporterWrapper_ScalesIntoTheCalculatorsRange()
+        {
+            var worker = new BackgroundWorker { WorkerReportsProgress = true };
+            var seen = new List<int>();
+            worker.ProgressChanged += (s, e) => seen.Add(e.ProgressPercentage);
+            var wrapper = new ProgressReporterWrapper(worker, new ProgressCalculator(5, 100));
+            foreach (var p in new[] { 0, 50, 100 })
+            {
+                wrapper.ReportProgress(p);
+            }
+            Assert.Equal(new[] { 5, 52, 100 }, seen);
+        }
+    }
+}
