@@ -27,9 +27,9 @@ namespace QuasaRo.Export.Example
             Application.EnableVisualStyles();
 
             Album album;
-            using (var dialog = new Form { Text = "QuasaRo 3 export: select an album", ClientSize = new Size(452, 471) })
+            using (var dialog = new Form { Text = "QuasaRo 3 export: select an album", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink })
             {
-                var selector = new AlbumSelector { Dock = DockStyle.Fill };
+                var selector = new AlbumSelector();
                 dialog.Controls.Add(selector);
                 selector.ConnectionString = args[0];
                 if (dialog.ShowDialog() != DialogResult.OK)
