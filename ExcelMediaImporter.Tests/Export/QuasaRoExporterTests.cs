@@ -9,9 +9,7 @@ using Xunit;
 
 namespace ExcelMediaImporter.Tests.Export
 {
-    /// <summary>
-    /// Needs the PostgreSQL cluster that .ci/servers starts on 127.0.0.1:55432.
-    /// </summary>
+    // Needs the PostgreSQL cluster that .ci/servers starts on 127.0.0.1:55432.
     public class QuasaRoExporterTests
     {
         private const string Server = "Host=127.0.0.1;Port=55432;Username=postgres;Database=";
@@ -74,11 +72,9 @@ namespace ExcelMediaImporter.Tests.Export
             Assert.Contains(log.GetEvents(), e => e.Level == log4net.Core.Level.Error && e.RenderedMessage.Contains("dataobject:12"));
             var lines = File.ReadAllLines(Path.Combine(all, "metadata.csv"));
             Assert.Equal("DataObjectId,Name,AlbumId,AlbumPath,DateAdded,ExportedPath,Title,Credit", lines[0]);
-            Assert.Equal(2, lines.Length - 1);
-            Assert.StartsWith("10,a.jpg,2,/Root/Sub,", lines.Single(l => l.StartsWith("10,")));
-            Assert.EndsWith(",Sunset", lines.Single(l => l.StartsWith("10,")));
-            Assert.StartsWith("11,b.jpg,3,/Root/Sub/Deep,", lines.Single(l => l.StartsWith("11,")));
-            Assert.EndsWith(",,Ann", lines.Single(l => l.StartsWith("11,")));
+            Assert.Equal(3, lines.Length);
+            Assert.Matches("^10,a.jpg,2,/Root/Sub,[^,]+,[^,]+,Sunset$", lines.Single(l => l.StartsWith("10,")));
+            Assert.Matches("^11,b.jpg,3,/Root/Sub/Deep,[^,]+,[^,]+,,Ann$", lines.Single(l => l.StartsWith("11,")));
 
             var one = Path.Combine(dir, "one");
             new QuasaRoExporter(connectionString, media, new Album { AlbumId = 3, Path = "/Root/Sub/Deep" }).Export(null, new FileSystemMediaStorage(one) { ExportFiles = true });

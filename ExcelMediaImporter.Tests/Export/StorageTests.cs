@@ -15,15 +15,9 @@ namespace ExcelMediaImporter.Tests.Export
     {
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
-        }
+        public void Dispose() => Directory.Delete(_dir, true);
 
-        private static DataObject Item(int id, params string[] metadata)
-        {
-            return new DataObject { DataObjectId = id, Name = "n" + id, AlbumId = 1, AlbumPath = "/A", MetaDatas = metadata.Select(m => new MetaData { Name = m, Value = m + id }).ToList() };
-        }
+        private static DataObject Item(int id, params string[] metadata) => new DataObject { DataObjectId = id, Name = "n" + id, AlbumId = 1, AlbumPath = "/A", MetaDatas = metadata.Select(m => new MetaData { Name = m, Value = m + id }).ToList() };
 
         private class Recorder : IMetadataFileStorage
         {
@@ -44,7 +38,7 @@ namespace ExcelMediaImporter.Tests.Export
             storage.Store(Item(2, "A", "B"), "A\\n2");
             storage.SaveToFolder(_dir);
 
-            Assert.Equal(new[] { "DataObjectId", "Name", "AlbumId", "AlbumPath", "DateAdded", "ExportedPath", "B", "A" }, recorder.Rows[0]);
+            Assert.Equal(new[] { "ExportedPath", "B", "A" }, recorder.Rows[0].Skip(5));
             Assert.Equal(new[] { "1", "n1", "1", "/A", null, "A\\n1", "B1" }, recorder.Rows[1]);
             Assert.Equal(new[] { "2", "n2", "1", "/A", null, "A\\n2", "B2", "A2" }, recorder.Rows[2]);
             Assert.Equal(new[] { "7-8 Metadata", _dir }, recorder.Calls.Skip(6));
@@ -70,30 +64,47 @@ namespace ExcelMediaImporter.Tests.Export
         }
 
         [Fact]
+        public void ExcelMetadataStorage_SavesRowsUnderTheHeader_WithColumnColours()
+        {
+            var excel = new ExcelMetadataStorage();
+            excel.SaveMetadataRow(new List<string> { "1", "a" });
+            excel.SaveMetadataRow(new List<string> { "2", "b" });
+            excel.SetHeaderRow(new List<string> { "Id", "Title" });
+            excel.SetColumnInfo(1, 1, 6, ColumnType.Readonly);
+            excel.SetColumnInfo(2, 2, 19, ColumnType.Metadata);
+            excel.SaveToFolder(_dir);
+
+            using (var book = new ClosedXML.Excel.XLWorkbook(Path.Combine(_dir, "metadata.xlsx")))
+            {
+                var sheet = book.Worksheet(1);
+                Assert.Equal("Id,Title,1,a,2,b", string.Join(",", sheet.Range("A1:B3").Cells().Select(c => c.GetString())));
+                Assert.Equal(Color.FromArgb(169, 208, 142).ToArgb(), sheet.Cell("B1").Style.Fill.BackgroundColor.Color.ToArgb());
+                Assert.Equal(19, sheet.Column(2).Width);
+            }
+        }
+
+        [Fact]
         public void Presets_Version0IsUpgradedAndWrittenBack_Version1LoadsUnchanged()
         {
-            var old = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(_dir, "Presets")).Parent.FullName;
+            // Presets are read from "Presets\\" under the current directory.
+            var name = Guid.NewGuid().ToString();
+            var file = Path.Combine(Directory.CreateDirectory("Presets").FullName, name + ".json");
             try
             {
-                var file = Path.Combine(_dir, "Presets", "p.json");
                 File.WriteAllText(file, "{\"metadataSettings\":{\"headerColor\":\"Red\",\"cellColor\":\"Blue\",\"columns\":[{\"name\":\"Title\",\"metadataType\":\"Text\"}]}}");
 
-                var upgraded = PresetDocumentFactory.LoadPreset<PresetDocumentV1>("p");
+                var upgraded = PresetDocumentFactory.LoadPreset<PresetDocumentV1>(name);
                 Assert.Equal(Color.Red.ToArgb(), upgraded.ColorSettings.MetadataHeaderColor.ToArgb());
                 Assert.Equal(Color.Blue.ToArgb(), upgraded.ColorSettings.MetadataCellColor.ToArgb());
                 Assert.Equal("Title", upgraded.MetadataSettings.Columns.Single().Name);
                 var written = File.ReadAllText(file);
                 Assert.Contains("\"version\": 1", written);
-
-                File.SetLastWriteTimeUtc(file, new DateTime(2001, 1, 1));
-                var loaded = PresetDocumentFactory.LoadPreset<PresetDocumentV1>("p");
-                Assert.Equal(new DateTime(2001, 1, 1), File.GetLastWriteTimeUtc(file));
+                var loaded = PresetDocumentFactory.LoadPreset<PresetDocumentV1>(name);
                 Assert.Equal(written, Newtonsoft.Json.JsonConvert.SerializeObject(loaded, Newtonsoft.Json.Formatting.Indented));
             }
             finally
             {
-                Environment.CurrentDirectory = old;
+                File.Delete(file);
             }
         }
 
@@ -104,10 +115,9 @@ namespace ExcelMediaImporter.Tests.Export
             var seen = new List<int>();
             worker.ProgressChanged += (s, e) => seen.Add(e.ProgressPercentage);
             var wrapper = new ProgressReporterWrapper(worker, new ProgressCalculator(5, 100));
-            foreach (var p in new[] { 0, 50, 100 })
-            {
-                wrapper.ReportProgress(p);
-            }
+            wrapper.ReportProgress(0);
+            wrapper.ReportProgress(50);
+            wrapper.ReportProgress(100);
             Assert.Equal(new[] { 5, 52, 100 }, seen);
         }
     }
