@@ -1,4 +1,6 @@
 using System;
+using ExcelMediaImporter.Common.Excel;
+using QuasaRo.Import.Core.Models;
 
 namespace ExcelMediaImporter.Excel
 {

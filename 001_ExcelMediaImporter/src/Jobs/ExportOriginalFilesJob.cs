@@ -128,12 +128,12 @@ namespace ExcelMediaImporter.Jobs
                 Type.Missing).Column;
 
                 //Find header row, return everything from there to last row cells
-                var importHeaderRow = worksheet.FindString("Id").GetCell(CellTarget.DOWN, increment: 1);
+                var importHeaderRow = worksheet.FindString("Id").GetCell(CellTarget.Below, pos: 1);
                 Range last = (Range)worksheet.Cells[lastRow, lastColumn];
                 Range range = worksheet.Range[importHeaderRow, last];
 
                 var exportedMediaNameCell = worksheet.FindString("ExportedMediaName");
-                int exportedMediaNameColumn = exportedMediaNameCell == null ? -1 : exportedMediaNameCell.GetCell(CellTarget.UP, increment: 1).Column;
+                int exportedMediaNameColumn = exportedMediaNameCell == null ? -1 : exportedMediaNameCell.GetCell(CellTarget.Above, pos: 1).Column;
 
                 int rowsInError = 0;
                 foreach (Range row in range.Rows)

@@ -50,7 +50,7 @@ namespace ExcelMediaImporter.Jobs
                     throw new Exception("Could not find header row in worksheet!");
 
                 //Now go down to its column, the beginning of the data table
-                var cell = importHeaderRow.GetCell(CellTarget.DOWN, increment: Skip + 1);
+                var cell = importHeaderRow.GetCell(CellTarget.Below, pos: Skip + 1);
 
                 //go maxNumberOfMedia down
                 var last = worksheet.Cells[cell.Row - 1 + jobInfo.MaxNumberOfMedia, cell.Column + 5];
@@ -60,7 +60,7 @@ namespace ExcelMediaImporter.Jobs
                 List<string> savedRows = null;
                 
                 // Find/insert custom metadata keys
-                Range metadataHeaderRow = importHeaderRow.GetCell(CellTarget.RIGHT, increment: 3);
+                Range metadataHeaderRow = importHeaderRow.GetCell(CellTarget.Right, pos: 3);
                 if (
                     metadataHeaderRow.GetValue() != "Metadata")
                 {
@@ -74,7 +74,7 @@ namespace ExcelMediaImporter.Jobs
                         for (int i = 4; i <= lastColumn; i++)
                         {
                             savedRows.Add(metadataHeaderRow.GetValue());
-                            metadataHeaderRow = metadataHeaderRow.GetCell(CellTarget.RIGHT, increment: 1);
+                            metadataHeaderRow = metadataHeaderRow.GetCell(CellTarget.Right, pos: 1);
                         }
                     }                        
                 }
