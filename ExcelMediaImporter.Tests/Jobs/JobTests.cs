@@ -117,7 +117,9 @@ namespace ExcelMediaImporter.Tests.Jobs
 
         private string[] Logged(string level)
         {
-            return _fixture.Log.GetEvents().Where(e => e.Level.Name == level).Select(e => e.RenderedMessage).ToArray();
+            // Other test classes log through the same appender at the same time.
+            return _fixture.Log.GetEvents().Where(e => e.Level.Name == level && !e.LoggerName.StartsWith("QuasaRo.Export"))
+                .Select(e => e.RenderedMessage).ToArray();
         }
 
         private void Run(IJob job)
