@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ExcelMediaImporter.Common.Excel;
 using ExcelMediaImporter.Common.Jobs;
 using ExcelMediaImporter.Excel;
@@ -125,7 +126,7 @@ namespace ExcelMediaImporter.Tests.Jobs
         private void Run(IJob job)
         {
             Assert.True(job.Prepare());
-            job.Start();
+            Assert.True(Task.Run(job.Start).Wait(60000), "Start has not returned within 60 s");
         }
 
         private string ImportSheet()
@@ -176,18 +177,19 @@ namespace ExcelMediaImporter.Tests.Jobs
         }
 
         [Fact]
-        public void ExportOriginals_WritesUploadedBytesUnderVaultAndIdFolders()
+        public void Export_WritesEachRowOfAFullPageOnceAsJpegUnderVaultAndIdFolders()
         {
-            var item = Upload("Web");
-            var output = Path.Combine(_dir, "out");
-            Run(new ExportOriginalFilesJob
-            {
-                InputFile = Sheet(new[] { "Media export" }, new[] { "Id", "Name", "Vault" }, new[] { item.Id.ToString(), "pic.png", "Web" }),
-                OutputDirectory = output,
-                Format = new OriginalFormat()
-            });
+            var job = new ExportOriginalFilesJob { OutputDirectory = Path.Combine(_dir, "out") };
+            var items = Enumerable.Range(0, job.PageSize).Select(n => Upload("Web")).ToArray();
+            job.InputFile = Sheet(new[] { new[] { "Media export" }, new[] { "Id", "Name", "Vault" } }
+                .Concat(items.Select(item => new[] { item.Id.ToString(), "pic" + item.Id, "Web" })).ToArray());
+            Run(job);
 
-            Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "pic.png")), File.ReadAllBytes(Path.Combine(output, "Web", item.Id.ToString(), "pic.png")));
+            foreach (var item in items)
+            {
+                var written = File.ReadAllBytes(Path.Combine(job.OutputDirectory, "Web", item.Id.ToString(), "pic" + item.Id + ".jpg"));
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, written.Take(2));
+            }
             Assert.Empty(Logged("ERROR"));
         }
 

@@ -271,7 +271,7 @@ namespace ExcelMediaImporter.Jobs
                     miniBatch++;
                 }
 
-                if (webMedias?.Count != PageSize)
+                if (i >= count)
                 {
                     break;
                 }
@@ -336,7 +336,7 @@ namespace ExcelMediaImporter.Jobs
                     Timeout = TimeSpan.FromMilliseconds(timeout),
                 })
                 {
-                    var response = req.GetResponse();
+                    using var response = req.GetResponse();
                     var destinationPath = CalculateDestinationPath(job, jobInfo.Preset.ExportType);
                     if (!MediaDirectory.Exists(destinationPath))
                     {
