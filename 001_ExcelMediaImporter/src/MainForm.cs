@@ -93,6 +93,7 @@ namespace ExcelMediaImporter
             var button = new Button { Text = text, AutoSize = true };
             button.Click += (sender, args) =>
             {
+                ValidateChildren();
                 LoginModel.Instance.ApiUrl = _apiUrl.Text;
                 LoginModel.Instance.ClientIdentity = _clientIdentity.Text;
                 LoginModel.Instance.ClientPassword = _clientPassword.Text;
