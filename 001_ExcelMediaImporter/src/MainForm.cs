@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Threading;
 using System.Windows.Forms;
 using ExcelMediaImporter.Common.Jobs;
@@ -23,10 +24,10 @@ namespace ExcelMediaImporter
         private readonly CheckBox _ignoreSslErrors = new CheckBox();
         private readonly TextBox _excelFile = new TextBox();
         private readonly TextBox _outputDirectory = new TextBox();
-        private readonly NumericUpDown _maxNoOfItems = new NumericUpDown { Maximum = 1000000, Value = 100 };
-        private readonly NumericUpDown _skip = new NumericUpDown { Maximum = 1000000 };
+        private readonly NumericUpDown _maxNoOfItems = new TypedNumericUpDown { Maximum = 1000000, Value = 100 };
+        private readonly NumericUpDown _skip = new TypedNumericUpDown { Maximum = 1000000 };
         private readonly ComboBox _format = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Items = { "Default (jpeg)", "Original" }, SelectedIndex = 0 };
-        private readonly NumericUpDown _mediaItemId = new NumericUpDown { Maximum = int.MaxValue };
+        private readonly NumericUpDown _mediaItemId = new TypedNumericUpDown { Maximum = int.MaxValue };
         private readonly Button _pauseResume = new Button { Text = "Pause", Enabled = false };
         private readonly Label _status = new Label { AutoSize = true };
         private readonly FlowLayoutPanel _jobButtons = new FlowLayoutPanel { AutoSize = true };
@@ -111,6 +112,19 @@ namespace ExcelMediaImporter
             }
             Resumed.Set();
             _pauseResume.Text = "Pause";
+        }
+
+        /// <summary>
+        /// A NumericUpDown that parses its text when validated: under Mono a number typed over the old one
+        /// is otherwise taken only every second time.
+        /// </summary>
+        private class TypedNumericUpDown : NumericUpDown
+        {
+            protected override void OnValidating(CancelEventArgs e)
+            {
+                ValidateEditText();
+                base.OnValidating(e);
+            }
         }
     }
 }
