@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -26,6 +27,7 @@ namespace ExcelMediaImporter.Tests.Jobs
     public class ServerFixture : IDisposable
     {
         public readonly MemoryAppender Log = new MemoryAppender();
+        public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         private readonly Process _server;
 
         public ServerFixture()
@@ -37,7 +39,7 @@ namespace ExcelMediaImporter.Tests.Jobs
             listener.Stop();
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             _server = Process.Start(new ProcessStartInfo("mono", $"QuasaRoServer.exe http://127.0.0.1:{port}/ seed.json") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
-            _server.OutputDataReceived += (sender, args) => { };
+            _server.OutputDataReceived += (sender, args) => Requests.Enqueue(args.Data ?? "");
             _server.BeginOutputReadLine();
             for (var i = 0; i < 100 && !Connects(port); i++)
             {
@@ -148,6 +150,7 @@ namespace ExcelMediaImporter.Tests.Jobs
             var second = Find(before + 2);
             Assert.Equal(new object[] { "second.png", 2, 0 }, new object[] { second.Name, second.VaultId, second.Categories.Count });
             Assert.Empty(Logged("ERROR"));
+            Assert.Contains(Logged("WARN"), m => m.StartsWith("Failed parsing import row 4."));
         }
 
         [Fact]
@@ -191,6 +194,21 @@ namespace ExcelMediaImporter.Tests.Jobs
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, written.Take(2));
             }
             Assert.Empty(Logged("ERROR"));
+            Assert.DoesNotContain(_fixture.Requests, r => r.Contains("IVAuthorization"));
+        }
+
+        [Fact]
+        public void Export_LogsABadRow_AndEndsPastAnIdTheServerLacks()
+        {
+            var item = Upload("Web");
+            var job = new ExportOriginalFilesJob { OutputDirectory = Path.Combine(_dir, "out") };
+            job.InputFile = Sheet(new[] { "Media export" }, new[] { "Id", "Name", "Vault" }, new[] { "x", "bad", "Web" },
+                new[] { item.Id.ToString(), "pic", "Web" }, new[] { "999999", "gone", "Web" });
+            Run(job);
+
+            Assert.True(File.Exists(Path.Combine(job.OutputDirectory, "Web", item.Id.ToString(), "pic.jpg")));
+            Assert.Contains(Logged("WARN"), m => m.StartsWith("Failed parsing export row 3."));
+            Assert.Contains("Cannot find target filename in job for media 999999", Logged("WARN"));
         }
 
         [Fact]
@@ -208,10 +226,16 @@ namespace ExcelMediaImporter.Tests.Jobs
         {
             var release = new ManualResetEvent(false);
             var done = new ManualResetEvent(false);
+            var completed = 0;
+            EventHandler<EventArgs> onCompleted = (sender, args) => completed++;
+            JobEngine.Instance.JobCompleted += onCompleted;
             JobEngine.Instance.Run(new BlockingJob { Release = release }, () => done.Set());
             JobEngine.Instance.Run(new ImportMediaJob { InputFile = Path.Combine(_dir, "sheet.xlsx") });
+            Assert.Equal(0, completed);
             release.Set();
             Assert.True(done.WaitOne(10000));
+            JobEngine.Instance.JobCompleted -= onCompleted;
+            Assert.Equal(1, completed);
             Assert.Contains(Logged("ERROR"), m => m.Contains("already processing"));
 
             done.Reset();

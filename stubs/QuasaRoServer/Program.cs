@@ -180,7 +180,7 @@ namespace QuasaRoServer
         {
             var request = context.Request;
             var path = request.Url.AbsolutePath;
-            Console.WriteLine(request.HttpMethod + " " + path);
+            Console.WriteLine(request.HttpMethod + " " + request.Url.PathAndQuery);
             var basePath = _mediaBasePaths.FirstOrDefault(b => path.StartsWith(b, StringComparison.OrdinalIgnoreCase));
             if (basePath != null)
             {

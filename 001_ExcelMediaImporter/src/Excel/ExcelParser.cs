@@ -37,8 +37,16 @@ namespace ExcelMediaImporter.Excel
 
             _jobInfo = new ImportJobInfo();
             _jobInfo.MaxNumberOfMedia = maxNumberOfMedia;
-            _workBook = ExcelApp.Workbooks.Open(excelPath);
-            _parseImport();
+            try
+            {
+                _workBook = ExcelApp.Workbooks.Open(excelPath);
+                _parseImport();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
         public static ImportJobInfo GetImportJobInfo(string excelPath, int maxNumberOfMedia)
         {

@@ -66,7 +66,7 @@ namespace ExcelMediaImporter.Jobs
                     }
                     else if(clearDir == DialogResult.No)
                     {
-                        ForceOverwrite = false;
+                        ForceOverwrite = true;
                     }
                     else
                     {
@@ -143,6 +143,7 @@ namespace ExcelMediaImporter.Jobs
                         jobInfo.ExportJobList.Add(new ExportJob(row, exportedMediaNameColumn));
                     } catch (Exception ex) 
                     {
+                        Log.Warn(string.Format("Failed parsing export row {0}. {1}", row.Row, ex.Message));
                         rowsInError++;
                         if (rowsInError > 5)
                         {
@@ -267,7 +268,7 @@ namespace ExcelMediaImporter.Jobs
 
                         }
                     }
-                    i += mediaList.Count;
+                    i += batchSize2;
                     miniBatch++;
                 }
 
@@ -324,9 +325,8 @@ namespace ExcelMediaImporter.Jobs
 
                 var iv3Auth = Convert.ToBase64String(
                     (((LoginDataModel)LoginModel.Instance).ClientIdentity + ":" + ((LoginDataModel)LoginModel.Instance).ClientPassword).Select(c => (byte)c).ToArray());
-                string authQueryParam = "?IVAuthorization=Basic%20" + iv3Auth;
 
-                WebRequest req = WebRequest.Create(new Uri(String.Format("{0}{1}", mediaUrl, authQueryParam)));
+                WebRequest req = WebRequest.Create(mediaUrl);
                 req.Method = "GET";
                 req.Headers.Add("IVAuthorization", "Basic " + iv3Auth);
                 req.Timeout = timeout;
@@ -409,14 +409,13 @@ namespace ExcelMediaImporter.Jobs
 
             var iv3Auth = Convert.ToBase64String(
                 (((LoginDataModel)LoginModel.Instance).ClientIdentity + ":" + ((LoginDataModel)LoginModel.Instance).ClientPassword).Select(c => (byte)c).ToArray());
-            string authQueryParam = "?IVAuthorization=Basic%20" + iv3Auth;
 
             long size = 0;
 
 
             try
             {
-                HttpWebRequest req = WebRequest.Create(new Uri(String.Format("{0}{1}", mediaUrl, authQueryParam))) as HttpWebRequest;
+                HttpWebRequest req = WebRequest.Create(mediaUrl) as HttpWebRequest;
                 req.Method = "GET";
                 req.Headers.Add("IVAuthorization", "Basic " + iv3Auth);
                 req.Timeout = timeout;
@@ -451,7 +450,7 @@ namespace ExcelMediaImporter.Jobs
                     {
                         while (offset < size)
                         {
-                            HttpWebRequest req = WebRequest.Create(new Uri(String.Format("{0}{1}", mediaUrl, authQueryParam))) as HttpWebRequest;
+                            HttpWebRequest req = WebRequest.Create(mediaUrl) as HttpWebRequest;
                             req.Method = "GET";
                             req.Headers.Add("IVAuthorization", "Basic " + iv3Auth);
                             req.AddRange(offset, offset + chunk - 1);
@@ -480,7 +479,7 @@ namespace ExcelMediaImporter.Jobs
                         job.MediaId, job.MediaName, url, i + 1, retryCount), ioe);
                     if (i == retryCount - 1)
                     {
-                        throw;
+                        break;
                     }
                     Task.Delay(retryDelay).Wait();
                 }

@@ -13,6 +13,8 @@ namespace ExcelMediaImporter.Jobs
 {
     public class ImportMediaJob : IJob
     {
+        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(ImportMediaJob));
+
         public int MaxNoOfItems { get; set; }
         public int Skip { get; set; }
 
@@ -70,6 +72,7 @@ namespace ExcelMediaImporter.Jobs
                     {
                         savedRows = new List<string>();
                         last = worksheet.Cells[cell.Row - 1 + jobInfo.MaxNumberOfMedia, lastColumn];
+                        range = worksheet.Range[cell, last];
 
                         for (int i = 4; i <= lastColumn; i++)
                         {
@@ -86,8 +89,9 @@ namespace ExcelMediaImporter.Jobs
                     {
                         jobInfo.ImportJobList.Add(new ImportJob(row, savedRows));
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Log.Warn(string.Format("Failed parsing import row {0}. {1}", row.Row, ex.Message));
                         rowsInError++;
                         if (rowsInError > 5)
                         {

@@ -71,6 +71,7 @@ namespace ExcelMediaImporter.Jobs
                     var values = xlWorksheet.GetValues(row, 1, lastRow, lastCell.Column);
 
                     var batch = new List<MediaItem>();
+                    var batchRows = new List<int>();
                     for (int r = 0; r < values.GetLength(0); r++)
                     {
                         int excelRow = row + r;
@@ -119,7 +120,7 @@ namespace ExcelMediaImporter.Jobs
                             {
                                 var col_name = metadataFields[col];
                                 var col_value = values[offsetRow, col];
-                                metadataDefinitions.Add(col_name, col_value);
+                                metadataDefinitions[col_name] = col_value;
                             }
                             var metaData = helper.CreateMetadataList(metadataDefinitions);
                             var mediaItem = new MediaItem()
@@ -138,6 +139,7 @@ namespace ExcelMediaImporter.Jobs
                                 mediaItem.Metadata = metaData.ToList();
                             }
                             batch.Add(mediaItem);
+                            batchRows.Add(excelRow);
                         }
                         catch (Exception exception)
                         {
@@ -165,7 +167,7 @@ namespace ExcelMediaImporter.Jobs
                     {
                         for (int r = 0; r < batch.Count; r++)
                         {
-                            int excelRow = row + r;
+                            int excelRow = batchRows[r];
                             SystemTrayModel.InformUser("Saving row " + excelRow);
                             var mediaItem = batch[r];
                             try

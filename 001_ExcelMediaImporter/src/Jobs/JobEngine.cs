@@ -72,7 +72,8 @@ namespace ExcelMediaImporter.Jobs
             catch (Exception ex)
             {
                 Log.Error("Error starting job " + job.GetType().Name + ".\n" + ex.GetMessageTree(), ex);
-                OnJobCompleted();
+                if (_worker?.IsBusy != true)
+                    OnJobCompleted();
             }
         }
 

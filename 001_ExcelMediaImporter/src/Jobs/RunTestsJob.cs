@@ -106,6 +106,7 @@ namespace ExcelMediaImporter.Jobs
 						var resp = (HttpWebResponse)req.GetResponse();
 						if( resp.StatusCode != HttpStatusCode.OK ) {
 							Log.Warn("Expected OK; Response: " + resp.StatusCode + ", Content-Type:" + resp.ContentType + ", Content-Length:" + resp.ContentLength);
+							resp.Close();
 							continue;
 						}
 						long readlen = 0;
