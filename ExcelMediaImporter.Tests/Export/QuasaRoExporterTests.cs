@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using log4net.Appender;
 using Npgsql;
+using QuasaRo.ContentTransfer.Common.Storage;
 using QuasaRo.Export.Core.Storage;
 using QuasaRo.Export.Core.v3_4;
 using Xunit;
@@ -28,6 +30,7 @@ namespace ExcelMediaImporter.Tests.Export
 
         private static string CreateDatabase()
         {
+            NpgsqlConnection.ClearAllPools();
             using (var connection = new NpgsqlConnection(Server + "postgres"))
             {
                 connection.Open();
@@ -77,9 +80,30 @@ namespace ExcelMediaImporter.Tests.Export
             Assert.Matches("^11,b.jpg,3,/Root/Sub/Deep,[^,]+,[^,]+,,Ann$", lines.Single(l => l.StartsWith("11,")));
 
             var one = Path.Combine(dir, "one");
-            new QuasaRoExporter(connectionString, media, new Album { AlbumId = 3, Path = "/Root/Sub/Deep" }).Export(null, new FileSystemMediaStorage(one) { ExportFiles = true });
+            var data = new DataRecorder();
+            new QuasaRoExporter(connectionString, media, new Album { AlbumId = 3, Path = "/Root/Sub/Deep" }).Export(data, new FileSystemMediaStorage(one) { ExportFiles = true });
             Assert.Equal(new[] { Path.Combine(one, "Root", "Sub", "Deep", "b.jpg") }, Directory.GetFiles(one, "*", SearchOption.AllDirectories));
+            Assert.Equal("11 /Root/Sub/Deep Credit=Ann", string.Join(";", data.Stored.Select(d => d.DataObjectId + " " + d.AlbumPath + " " + string.Join(",", d.MetaDatas.Select(m => m.Name + "=" + m.Value)))));
             Directory.Delete(dir, true);
+        }
+
+        private class DataRecorder : IMediaDataStorage
+        {
+            public List<DataObject> Stored;
+            public void Store(IMediaData data, string location) => Stored = (List<DataObject>)data;
+        }
+
+        [Fact]
+        public void AlbumSelector_ShowsTheAlbumTreeOnce_WhenTheConnectionStringIsSetAgain()
+        {
+            var connectionString = CreateDatabase();
+            using (var selector = new QuasaRo.Export.Core.v3_4.Ui.AlbumSelector())
+            {
+                selector.ConnectionString = connectionString;
+                selector.ConnectionString = connectionString;
+                var root = selector.Controls.OfType<System.Windows.Forms.TreeView>().Single().Nodes.Cast<System.Windows.Forms.TreeNode>().Single();
+                Assert.Equal("Root/Sub/Deep", root.Text + "/" + root.Nodes[0].Text + "/" + root.Nodes[0].Nodes[0].Text);
+            }
         }
     }
 }

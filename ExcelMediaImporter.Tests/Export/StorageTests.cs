@@ -71,7 +71,7 @@ namespace ExcelMediaImporter.Tests.Export
             excel.SaveMetadataRow(new List<string> { "2", "b" });
             excel.SetHeaderRow(new List<string> { "Id", "Title" });
             excel.SetColumnInfo(1, 1, 6, ColumnType.Readonly);
-            excel.SetColumnInfo(2, 2, 19, ColumnType.Metadata);
+            excel.SetColumnInfo(2, 28, 19, ColumnType.Metadata);
             excel.SaveToFolder(_dir);
 
             using (var book = new ClosedXML.Excel.XLWorkbook(Path.Combine(_dir, "metadata.xlsx")))
@@ -79,7 +79,19 @@ namespace ExcelMediaImporter.Tests.Export
                 var sheet = book.Worksheet(1);
                 Assert.Equal("Id,Title,1,a,2,b", string.Join(",", sheet.Range("A1:B3").Cells().Select(c => c.GetString())));
                 Assert.Equal(Color.FromArgb(169, 208, 142).ToArgb(), sheet.Cell("B1").Style.Fill.BackgroundColor.Color.ToArgb());
+                Assert.Equal(Color.FromArgb(169, 208, 142).ToArgb(), sheet.Cell("AB1").Style.Fill.BackgroundColor.Color.ToArgb());
                 Assert.Equal(19, sheet.Column(2).Width);
+            }
+        }
+
+        [Fact]
+        public void ExcelMetadataStorage_SavesTheHeaderAlone_WhenNoItemWasStored()
+        {
+            new FileSystemMediaStorage(_dir) { MetadataFileStorage = new ExcelMetadataStorage() }.SaveToFolder(_dir);
+
+            using (var book = new ClosedXML.Excel.XLWorkbook(Path.Combine(_dir, "metadata.xlsx")))
+            {
+                Assert.Equal("DataObjectId,Name,AlbumId,AlbumPath,DateAdded,ExportedPath", string.Join(",", book.Worksheet(1).Row(1).CellsUsed().Select(c => c.GetString())));
             }
         }
 

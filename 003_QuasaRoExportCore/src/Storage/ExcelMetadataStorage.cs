@@ -58,11 +58,13 @@ namespace QuasaRo.Export.Core.Storage
             _worksheet.SetRow(_currentRow++, row.ToArray());
         }
 
-        /// <summary>
-        /// Needs at least one SaveMetadataRow call first; before that _worksheet is null.
-        /// </summary>
         public void SetHeaderRow(List<string> headings)
         {
+            if (_excel == null)
+            {
+                _excel = new ExcelWorkbook(null);
+                _worksheet = _excel.GetWorksheet(1);
+            }
             _worksheet.SetRow(1, headings.ToArray());
         }
 
@@ -70,8 +72,6 @@ namespace QuasaRo.Export.Core.Storage
         {
 
             // Sets the headerrow background according to metadatatype
-            var range = ((char)(64 + startCol)).ToString() + "1" + ":" + ((char)(64 + stopCol)).ToString() + "1";
-            
             var headerColor = _readonlyHeaderColor;
             var cellColor = _readonlyCellColor;
             if (type == ColumnType.Metadata)
@@ -79,10 +79,13 @@ namespace QuasaRo.Export.Core.Storage
                 headerColor = _metadataHeaderColor;
                 cellColor = _metadataCellColor;
             }
-            _worksheet.SetBackgroundColor(range, headerColor);
+            _worksheet.SetBackgroundColor(1, startCol, 1, stopCol, headerColor);
 
-            // Sets the cell background according to metadatatype
-            _worksheet.SetBackgroundColor(2, startCol, _currentRow - 1, stopCol, cellColor);
+            // Sets the cell background according to metadatatype, when there are data rows
+            if (_currentRow > 2)
+            {
+                _worksheet.SetBackgroundColor(2, startCol, _currentRow - 1, stopCol, cellColor);
+            }
 
             // Sets column width
             for (var i = startCol; i <= stopCol; i++)
@@ -94,12 +97,19 @@ namespace QuasaRo.Export.Core.Storage
         public void SaveToFolder(string path)
         {
             var filePath = Path.Combine(path, "metadata.xlsx");
-            _excel.SaveAs(filePath);
-            Log.Debug("Saved metadata excel file " + filePath);
-            // The workbook is released after saving, and the next SaveMetadataRow starts a new
-            // one.
-            _excel.Dispose();
-            _excel = null;
+            try
+            {
+                _excel.SaveAs(filePath);
+                Log.Debug("Saved metadata excel file " + filePath);
+            }
+            finally
+            {
+                // The workbook is released after saving, or a failed save, and the next
+                // SaveMetadataRow starts a new one from row 2.
+                _excel.Dispose();
+                _excel = null;
+                _currentRow = 0;
+            }
         }
 
         private readonly int _readonlyHeaderColor = ColorTranslator.ToOle(Color.FromArgb(255, 217, 102));

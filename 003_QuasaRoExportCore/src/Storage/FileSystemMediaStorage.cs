@@ -132,7 +132,7 @@ namespace QuasaRo.Export.Core.Storage
 
             MetadataFileStorage.SetHeaderRow(columnNames);
             // Column numbers here are 1-based, so with six fixed columns metadata spans 7 through
-            // the total column count; with no metadata the range is 7..6.
+            // the total column count; with no metadata there is no such range.
             var firstMetadataCol = DefaultColumnNames.Length + 1;
             var lastMetadataCol = columnNames.Count;
 
@@ -143,7 +143,10 @@ namespace QuasaRo.Export.Core.Storage
             MetadataFileStorage.SetColumnInfo(4, 4, 19, ColumnType.Readonly);
             MetadataFileStorage.SetColumnInfo(5, 5, 11, ColumnType.Readonly);
             MetadataFileStorage.SetColumnInfo(6, 6, 19, ColumnType.Readonly);
-            MetadataFileStorage.SetColumnInfo(firstMetadataCol, lastMetadataCol, 19, ColumnType.Metadata);
+            if (lastMetadataCol >= firstMetadataCol)
+            {
+                MetadataFileStorage.SetColumnInfo(firstMetadataCol, lastMetadataCol, 19, ColumnType.Metadata);
+            }
 
             MetadataFileStorage.SaveToFolder(path);
         }

@@ -25,8 +25,9 @@ namespace QuasaRo.Export.Core.Storage
             var fileName = "QuasaRo_kolumner_export.xls";
             var workbook = Workbook.Load(Path.Combine(filePath, fileName));
 
-            // The mapping is static and Add throws on a duplicate key, so a second call to Store
-            // in the same process throws here.
+            // The mapping is static, so it is cleared before a second call to Store in the same
+            // process adds its keys again.
+            ExcelMapping.Clear();
             ExcelMapping.Add("Artikelnummer", 0);
             ExcelMapping.Add("Artikelnummer/Bildnamn", 1);
             ExcelMapping.Add("Description", 2);
@@ -45,9 +46,11 @@ namespace QuasaRo.Export.Core.Storage
             {
                 foreach (var md in dataObject.MetaDatas)
                 {
-                    // A metadata name missing from the mapping throws KeyNotFoundException and
-                    // stops the whole sheet.
-                    worksheet.Cells[ivRow, ExcelMapping[md.Name]] = new Cell(md.Value);
+                    // A metadata name missing from the mapping has no column and is left out.
+                    if (ExcelMapping.TryGetValue(md.Name, out var column))
+                    {
+                        worksheet.Cells[ivRow, column] = new Cell(md.Value);
+                    }
                 }
 
                 // Column 6 holds the publishing date; when metadata left it empty, the date the

@@ -60,6 +60,13 @@ namespace QuasaRo.Export.Core.v3_4
         public string PhysicalPath => System.IO.Path.Combine(MediaBasePath, Path);
     }
 
+    /// <summary>
+    /// The data objects of one export, as handed to an IMediaDataStorage.
+    /// </summary>
+    public class DataObjectList : List<DataObject>, IMediaData
+    {
+    }
+
     public class QuasaRoExporter : QuasaRoMediaExporter
     {
         static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(QuasaRoExporter));
@@ -100,6 +107,7 @@ namespace QuasaRo.Export.Core.v3_4
             // Metadata is loaded before any file is copied, so a copy failure never leaves an
             // object without its metadata.
             _innerExportMetaData(dataObjects);
+            dataStorage?.Store(dataObjects, string.Empty);
 
             if (mediaStorage != null)
             {
@@ -246,9 +254,9 @@ namespace QuasaRo.Export.Core.v3_4
             }
         }
 
-        private List<DataObject> _innerExportDataObjects()
+        private DataObjectList _innerExportDataObjects()
         {
-            var dataObjects = new List<DataObject>();
+            var dataObjects = new DataObjectList();
 
             using (var cmd = connection.CreateCommand())
             {

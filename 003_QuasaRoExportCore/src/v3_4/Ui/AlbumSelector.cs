@@ -35,7 +35,7 @@ namespace QuasaRo.Export.Core.v3_4.Ui
           _connection = new SqlConnection(_connectionString);
         }
 
-        // Reloads the albums and re-adds the tree on every assignment, even when the value is
+        // Reloads the albums and rebuilds the tree on every assignment, even when the value is
         // unchanged or empty.
         GetAlbums();
         UpdateUi();
@@ -55,20 +55,26 @@ namespace QuasaRo.Export.Core.v3_4.Ui
         return;
       }
 
-      _connection.Open();
-
-      var sqlCommand = new SqlCommand("select AlbumName, Album_id, ParentAlbumId from dbo.IS_Albums", _connection);
-      var sqlDataReader = sqlCommand.ExecuteReader();
-      while (sqlDataReader.Read())
+      try
       {
-        _albumList.Add(new Album
+        _connection.Open();
+
+        var sqlCommand = new SqlCommand("select AlbumName, Album_id, ParentAlbumId from dbo.IS_Albums", _connection);
+        var sqlDataReader = sqlCommand.ExecuteReader();
+        while (sqlDataReader.Read())
         {
-          AlbumId = sqlDataReader.GetInt32(1),
-          AlbumName = sqlDataReader["AlbumName"].ToString(),
-          ParentAlbumId = sqlDataReader.GetNullableInt(2)
-        });
+          _albumList.Add(new Album
+          {
+            AlbumId = sqlDataReader.GetInt32(1),
+            AlbumName = sqlDataReader["AlbumName"].ToString(),
+            ParentAlbumId = sqlDataReader.GetNullableInt(2)
+          });
+        }
       }
-      _connection.Close();
+      finally
+      {
+        _connection.Close();
+      }
 
       // Only the first parentless album becomes the root, and albums outside its subtree are left
       // without a Path.
@@ -92,6 +98,7 @@ namespace QuasaRo.Export.Core.v3_4.Ui
 
     private void UpdateUi()
     {
+      treeView1.Nodes.Clear();
       var root = _albumList.FirstOrDefault(album => !album.ParentAlbumId.HasValue);
       if (root != null)
       {
