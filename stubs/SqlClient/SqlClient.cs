@@ -1,5 +1,5 @@
-// Stand-in for SQL Server's System.Data.SqlClient (see README, "Stand-ins"): the members that 003
-// calls, running the given SQL unchanged on PostgreSQL through Npgsql.
+// Stand-in for SQL Server's System.Data.SqlClient (see README, "Stand-ins"): the members that
+// QuasaRo.Export.Core calls, running the given SQL unchanged on PostgreSQL through Npgsql.
 using System;
 using Npgsql;
 using NpgsqlTypes;

@@ -1,5 +1,5 @@
 -- Stand-in for the QuasaRo 3 SQL Server database (see README, "Stand-ins"): the tables and
--- columns that 003's queries read, plus their keys, as a PostgreSQL schema "dbo".
+-- columns that QuasaRo.Export.Core's queries read, plus their keys, as a PostgreSQL schema "dbo".
 CREATE SCHEMA dbo;
 
 CREATE TABLE dbo.IS_Albums (
