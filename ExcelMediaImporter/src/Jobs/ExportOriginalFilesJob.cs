@@ -105,7 +105,7 @@ namespace ExcelMediaImporter.Jobs
                 if (worksheet == null) { throw new Exception("Could not open sheet from workbook!"); }
 
                 //Find Last Row nr in sheet
-                int lastRow = (int) worksheet.Cells.Find(
+                int lastRow = worksheet.Cells.Find(
                 "*",
                 System.Reflection.Missing.Value,
                 System.Reflection.Missing.Value,
@@ -116,7 +116,7 @@ namespace ExcelMediaImporter.Jobs
                 System.Reflection.Missing.Value,
                 System.Reflection.Missing.Value).Row;
                 //Find last column nr in sheet
-                int lastColumn = (int)worksheet.Cells.Find(
+                int lastColumn = worksheet.Cells.Find(
                 "*",
                 System.Reflection.Missing.Value,
                 System.Reflection.Missing.Value,
@@ -184,13 +184,13 @@ namespace ExcelMediaImporter.Jobs
                     Format = null;
                 }
                 int i = 0;
-                int batchSize2 = 500;
+                int batchSize = 500;
                 int miniBatch = 1;
 
-                int count = jobs.Select(j => j.MediaId).Count();
+                int count = jobs.Count;
                 while (i < count)
                 {
-                    var mediaList = connection.Client.Load<Media>(jobs.Select(j => j.MediaId).Skip(i).Take(batchSize2)).ToList();
+                    var mediaList = connection.Client.Load<Media>(jobs.Select(j => j.MediaId).Skip(i).Take(batchSize)).ToList();
 
                     Log.Info("******************");
                     Log.Info(string.Format("Running mini batch #{0} on {1} items", miniBatch, mediaList.Count));
@@ -200,7 +200,7 @@ namespace ExcelMediaImporter.Jobs
                     if (Format != null)
                     {
                         webMedias =
-                        connection.Client.Load<WebMedia>(jobs.Select(j => j.MediaId).Skip(i).Take(batchSize2))
+                        connection.Client.Load<WebMedia>(jobs.Select(j => j.MediaId).Skip(i).Take(batchSize))
                         .UseFormat(Format).ToList();
                     }
 
@@ -268,7 +268,7 @@ namespace ExcelMediaImporter.Jobs
 
                         }
                     }
-                    i += batchSize2;
+                    i += batchSize;
                     miniBatch++;
                 }
 
@@ -324,7 +324,7 @@ namespace ExcelMediaImporter.Jobs
                 var mediaUrl = EnsureAbsoluteUri(url);
 
                 var iv3Auth = Convert.ToBase64String(
-                    (((LoginDataModel)LoginModel.Instance).ClientIdentity + ":" + ((LoginDataModel)LoginModel.Instance).ClientPassword).Select(c => (byte)c).ToArray());
+                    (LoginModel.Instance.ClientIdentity + ":" + LoginModel.Instance.ClientPassword).Select(c => (byte)c).ToArray());
 
                 WebRequest req = WebRequest.Create(mediaUrl);
                 req.Method = "GET";
@@ -408,7 +408,7 @@ namespace ExcelMediaImporter.Jobs
             var mediaUrl = EnsureAbsoluteUri(url);
 
             var iv3Auth = Convert.ToBase64String(
-                (((LoginDataModel)LoginModel.Instance).ClientIdentity + ":" + ((LoginDataModel)LoginModel.Instance).ClientPassword).Select(c => (byte)c).ToArray());
+                (LoginModel.Instance.ClientIdentity + ":" + LoginModel.Instance.ClientPassword).Select(c => (byte)c).ToArray());
 
             long size = 0;
 
@@ -496,7 +496,7 @@ namespace ExcelMediaImporter.Jobs
         {
             if (!Uri.IsWellFormedUriString(url, UriKind.Absolute))
             {
-                return new Uri(new Uri(((LoginDataModel)LoginModel.Instance).ApiUrl), url);
+                return new Uri(new Uri(LoginModel.Instance.ApiUrl), url);
             }
             else
             {
@@ -518,7 +518,7 @@ namespace ExcelMediaImporter.Jobs
 
         private string CalculateFileName(ExportJob job, string url)
         {
-            var fileName = CalculateFileName2(job);
+            var fileName = CleanMediaName(job);
             var extension = Path.GetExtension(fileName);
             if (string.IsNullOrEmpty(extension))
             {
@@ -537,7 +537,7 @@ namespace ExcelMediaImporter.Jobs
             }
             return segment;
         }
-        private string CalculateFileName2(ExportJob job)
+        private string CleanMediaName(ExportJob job)
         {
             if (string.IsNullOrEmpty(job.MediaName))
             {

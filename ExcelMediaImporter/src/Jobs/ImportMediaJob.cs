@@ -59,7 +59,7 @@ namespace ExcelMediaImporter.Jobs
 
                 var range = worksheet.Range[cell, last];
 
-                List<string> savedRows = null;
+                List<string> metadataNames = null;
                 
                 // Find/insert custom metadata keys
                 Range metadataHeaderRow = importHeaderRow.GetCell(CellTarget.Right, pos: 3);
@@ -70,13 +70,13 @@ namespace ExcelMediaImporter.Jobs
                     int lastColumn = worksheet.UsedRange.Columns.Count;  
                     if(lastColumn > 3)
                     {
-                        savedRows = new List<string>();
+                        metadataNames = new List<string>();
                         last = worksheet.Cells[cell.Row - 1 + jobInfo.MaxNumberOfMedia, lastColumn];
                         range = worksheet.Range[cell, last];
 
                         for (int i = 4; i <= lastColumn; i++)
                         {
-                            savedRows.Add(metadataHeaderRow.GetValue());
+                            metadataNames.Add(metadataHeaderRow.GetValue());
                             metadataHeaderRow = metadataHeaderRow.GetCell(CellTarget.Right, pos: 1);
                         }
                     }                        
@@ -87,7 +87,7 @@ namespace ExcelMediaImporter.Jobs
                 {
                     try
                     {
-                        jobInfo.ImportJobList.Add(new ImportJob(row, savedRows));
+                        jobInfo.ImportJobList.Add(new ImportJob(row, metadataNames));
                     }
                     catch (Exception ex)
                     {

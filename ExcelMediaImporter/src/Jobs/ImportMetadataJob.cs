@@ -25,7 +25,7 @@ namespace ExcelMediaImporter.Jobs
                 throw new System.IO.FileNotFoundException("File does not exists", InputFile);
             }
 
-            using (var db = new ExcelWorkbook(InputFile))
+            using (var excelWorkbook = new ExcelWorkbook(InputFile))
             {
                 Log.Debug("Starting Metadata import job");
 
@@ -34,11 +34,11 @@ namespace ExcelMediaImporter.Jobs
                 Worksheet xlWorksheet;
                 try
                 {
-                    xlWorksheet = db.GetWorksheet("Import");
+                    xlWorksheet = excelWorkbook.GetWorksheet("Import");
                 }
                 catch (Exception)
                 {
-                    xlWorksheet = db.GetWorksheet(1);
+                    xlWorksheet = excelWorkbook.GetWorksheet(1);
                 }
                 if (xlWorksheet == null)
                     throw new ApplicationException("Could not open sheet from workbook!");
@@ -115,14 +115,14 @@ namespace ExcelMediaImporter.Jobs
 
                             var categoriesStr = values[offsetRow, categoriesCol] as string;
                             var categories = helper.CategoryHelper.ParseCategories(categoriesStr);
-                            var metadataDefinitions = new Dictionary<string, object>();
+                            var metadataValues = new Dictionary<string, object>();
                             foreach (var col in metadataFields.Keys)
                             {
                                 var col_name = metadataFields[col];
                                 var col_value = values[offsetRow, col];
-                                metadataDefinitions[col_name] = col_value;
+                                metadataValues[col_name] = col_value;
                             }
-                            var metaData = helper.CreateMetadataList(metadataDefinitions);
+                            var metaData = helper.CreateMetadataList(metadataValues);
                             var mediaItem = new MediaItem()
                             {
                                 Id = id,

@@ -24,8 +24,8 @@ namespace QuasaRo.Export.Core.Presets
         {
             if (!_isInitialized)
             {
-                var presetInstance = new PresetDocument();
-                var presetFileV1Instance = new PresetDocumentV1();
+                new PresetDocument();
+                new PresetDocumentV1();
             }
 
             _isInitialized = true;

@@ -47,11 +47,7 @@ namespace QuasaRo.Export.Core.Presets
          /// </summary>
          internal static IPresetDocument ConvertDocument(IPresetDocument source)
         {
-            if (source.Version == 1)
-            {
-                return source;
-            }
-            if (source.Version > 1)
+            if (source.Version >= 1)
             {
                 return source;
             }

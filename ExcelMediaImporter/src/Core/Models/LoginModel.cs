@@ -3,25 +3,19 @@ using QuasaRo.Client;
 namespace QuasaRo.Import.Core.Models
 {
     /// <summary>
-    /// The connection that the user gives: server API URL and client credentials.
+    /// The one logged-in connection that the user gives, server API URL and client credentials,
+    /// shared by every job.
     /// </summary>
-    public class LoginDataModel
-    {
-        public string ApiUrl { get; set; }
-        public string ClientIdentity { get; set; }
-        public string ClientPassword { get; set; }
-    }
-
-    /// <summary>
-    /// The one logged-in connection, shared by every job; it is also read as its LoginDataModel.
-    /// </summary>
-    public class LoginModel : LoginDataModel
+    public class LoginModel
     {
         public static readonly LoginModel Instance = new LoginModel();
 
         private QuasaRoClient _client;
         private string _clientKey;
 
+        public string ApiUrl { get; set; }
+        public string ClientIdentity { get; set; }
+        public string ClientPassword { get; set; }
         public bool IgnoreSslErrors { get; set; }
 
         /// <summary>
